@@ -69,7 +69,13 @@ namespace AlraVia.SqlTx {
       TxCtx txContext = TransactionSupport.TxCtx;
       // Throws inside a transacted method or while the shared connection is open.
       cmd.Connection = txContext.ReaderConnection;
-      return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+      try {
+        return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+      } catch {
+        // No reader owns the cloned connection yet, so close it here.
+        cmd.Connection.Close();
+        throw;
+      }
     }
 
     /// <summary>

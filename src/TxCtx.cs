@@ -79,20 +79,27 @@ namespace AlraVia.SqlTx {
     }
 
     public void Close(bool shouldCommit) {
-      if (m_tx != null) {
-        if (shouldCommit) {
-          m_tx.Commit();
-        } else {
-          m_tx.Rollback();
+      try {
+        if (m_tx != null) {
+          try {
+            if (shouldCommit) {
+              m_tx.Commit();
+            } else {
+              m_tx.Rollback();
+            }
+          } finally {
+            m_tx.Dispose();   //safe to dispose even after commit/rollback, or when either threw
+            m_tx = null;
+          }
         }
-        m_tx.Dispose();   //safe to dispose even after commit/rollback
-        m_tx = null;
+      } finally {
+        if (m_conn.State == ConnectionState.Open) {
+          m_conn.Close();
+        }
+        // This resets the context so that the next marked call starts a fresh transaction, even when
+        // the commit or rollback threw.
+        m_useTx = false;
       }
-      if (m_conn.State == ConnectionState.Open) {
-        m_conn.Close();
-      }
-      // This resets the context so that the next marked call starts a fresh transaction.
-      m_useTx = false;
     }
   }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Threading;
 using OrdersExample;
 
 namespace AlraVia.SqlTx.Tests {
@@ -16,6 +17,16 @@ namespace AlraVia.SqlTx.Tests {
         }
       }
       return count;
+    }
+
+    /// <summary>
+    /// SqlClient refuses a date before 1753 before it sends the call, so ExecuteReader throws before any
+    /// reader owns the connection.
+    /// </summary>
+    public void ReadWithDate(DateTime date) {
+      SqlCommand cmd = CreateStoredProcCmd("GetOrders");
+      CreateParameterWithValue(cmd, "@Date", date);
+      GetReader(cmd).Close();
     }
   }
 
@@ -48,7 +59,31 @@ namespace AlraVia.SqlTx.Tests {
   }
 
   public class TestOrders : BusinessComponent {
+    /// <summary>
+    /// While set, ReadThenAdd waits between its read and its add until the other caller has read too.
+    /// </summary>
+    internal static Barrier s_bothRead;
+
     public TestOrders(string connString) : base(connString) {
+    }
+
+    /// <summary>
+    /// A serializable read locks the customer's orders against adds, so two callers that have both read
+    /// deadlock when they add; the victim takes its error as a refusal and returns, so its method commits.
+    /// </summary>
+    [RequireTransaction]
+    public bool ReadThenAdd(string customer) {
+      OrderData data = new OrderData();
+      data.GetOrders(customer);
+      if (s_bothRead != null) {
+        s_bothRead.SignalAndWait(TimeSpan.FromSeconds(30));
+      }
+      try {
+        data.AddOrder(customer, 1m);
+        return true;
+      } catch (SqlException) {
+        return false;
+      }
     }
 
     public void AddEach(string customer, decimal[] amounts) {
@@ -61,6 +96,11 @@ namespace AlraVia.SqlTx.Tests {
     public int CountByReader(string customer) {
       OrderReader reader = new OrderReader();
       return reader.Count(customer);
+    }
+
+    public void ReadWithDate(DateTime date) {
+      OrderReader reader = new OrderReader();
+      reader.ReadWithDate(date);
     }
 
     [RequireTransaction]

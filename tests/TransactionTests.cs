@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using System.Data.SqlTypes;
+using System.Threading;
 using OrdersExample;
 using Xunit;
 
@@ -45,6 +47,26 @@ namespace AlraVia.SqlTx.Tests {
     }
 
     [Fact]
+    public void FailedCommitLeavesTheNextTransactionFresh() {
+      string customer = NewCustomer();
+      TestOrders[] orders = { new TestOrders(s_connString), new TestOrders(s_connString) };
+      Exception[] failures = new Exception[2];
+      TestOrders.s_bothRead = new Barrier(2);
+      Thread other = new Thread(() => failures[1] = Record.Exception(() => orders[1].ReadThenAdd(customer)));
+      other.Start();
+      failures[0] = Record.Exception(() => orders[0].ReadThenAdd(customer));
+      other.Join();
+      TestOrders.s_bothRead = null;
+      // MariaDB rolled its deadlock victim back, so the victim's commit fails and only the other's order stands.
+      Assert.Single(failures, f => f is InvalidOperationException);
+      Assert.Equal(1, Committed(customer).Count);
+      foreach (TestOrders each in orders) {
+        Assert.True(each.ReadThenAdd(customer));
+      }
+      Assert.Equal(3, Committed(customer).Count);
+    }
+
+    [Fact]
     public void WithoutTransactionEachCallStandsAlone() {
       string customer = NewCustomer();
       TestOrders orders = new TestOrders(s_connString);
@@ -62,6 +84,10 @@ namespace AlraVia.SqlTx.Tests {
       Assert.Equal("DataReader is not compatible with transactional components", e.Message);
       // The transacted call has ended, so plain calls work again.
       Assert.Equal(2, orders.CountByReader(customer));
+      // A reader that fails before it exists gives its connection back, so the pool's only one serves again.
+      TestOrders single = new TestOrders(s_connString + ";Max Pool Size=1");
+      Assert.Throws<SqlTypeException>(() => single.ReadWithDate(DateTime.MinValue));
+      Assert.Equal(2, single.CountByReader(customer));
     }
 
     [Fact]

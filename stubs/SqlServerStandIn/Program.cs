@@ -277,6 +277,12 @@ namespace SqlServerStandIn {
       m_out.Write((short) e.Message.Length);
       m_out.Write(Encoding.Unicode.GetBytes(e.Message));
       m_out.Write(new byte[] { 0, 0, 0, 0, 0, 0 });
+      if (dbError != null && dbError.ErrorCode == MySqlErrorCode.LockDeadlock && m_tx != null) {
+        // MariaDB has rolled back its deadlock victim's whole transaction, as SQL Server does: say so.
+        m_tx.Dispose();
+        m_tx = null;
+        WriteEnvChange(10, new byte[0], s_txDescriptor);
+      }
       WriteDone(doneToken, 0x0002, 0);
     }
 
