@@ -7,7 +7,7 @@ namespace AlraVia.SqlTx {
   [TransactionalObject]
   public abstract class BusinessComponent : ContextBoundObject {
     protected BusinessComponent(string connString) {
-      // Standlone use of a business component
+      // Standalone use of a business component
       // assign the tx context
       TransactionSupport.TxCtx = new TxCtx(connString);
     }
