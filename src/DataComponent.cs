@@ -89,7 +89,7 @@ namespace AlraVia.SqlTx {
         builder.Append("\n  ");
         builder.Append(p.ParameterName);
         builder.Append(" : ");
-        builder.Append(p.Value .ToString());
+        builder.Append(p.Value.ToString());
       }
       return new ApplicationException(builder.ToString());
     }
@@ -135,29 +135,29 @@ namespace AlraVia.SqlTx {
     }
 
     protected static SqlParameter CreateParameterWithValue(SqlCommand cmd, string name, decimal value) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.Money);
+      SqlParameter p = new SqlParameter(name, SqlDbType.Money);
       p.Value = value;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateParameterWithValue(SqlCommand cmd, string name, short value) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.SmallInt);
+      SqlParameter p = new SqlParameter(name, SqlDbType.SmallInt);
       p.Value = value;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateParameterWithValue(SqlCommand cmd, string name, byte[] value) {
-              // Size is taken from the array, so a null array throws.
-              SqlParameter p = new SqlParameter(name, SqlDbType.Image, value.Length);
+      // Size is taken from the array, so a null array throws.
+      SqlParameter p = new SqlParameter(name, SqlDbType.Image, value.Length);
       p.Value = value;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateParameterWithValue(SqlCommand cmd, string name, Guid value) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.UniqueIdentifier);
+      SqlParameter p = new SqlParameter(name, SqlDbType.UniqueIdentifier);
       p.Value = value;
       cmd.Parameters.Add(p);
       return p;
@@ -174,42 +174,42 @@ namespace AlraVia.SqlTx {
 
     #region Return Value Creation Methods
     protected static SqlParameter CreateIntReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.Int);
+      SqlParameter p = new SqlParameter(name, SqlDbType.Int);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateShortReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.SmallInt);
+      SqlParameter p = new SqlParameter(name, SqlDbType.SmallInt);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateMoneyReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.Money);
+      SqlParameter p = new SqlParameter(name, SqlDbType.Money);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateBoolReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.Bit);
+      SqlParameter p = new SqlParameter(name, SqlDbType.Bit);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateDateTimeReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.DateTime);
+      SqlParameter p = new SqlParameter(name, SqlDbType.DateTime);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
     }
 
     protected static SqlParameter CreateGuidReturnValue(SqlCommand cmd, string name) {
-              SqlParameter p = new SqlParameter(name, SqlDbType.UniqueIdentifier);
+      SqlParameter p = new SqlParameter(name, SqlDbType.UniqueIdentifier);
       p.Direction = ParameterDirection.Output;
       cmd.Parameters.Add(p);
       return p;
