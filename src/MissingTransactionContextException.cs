@@ -7,10 +7,10 @@ namespace AlraVia.SqlTx {
   /// Thrown when the current context has no transactional property, or that property has no TxCtx.
   /// </summary>
   [Serializable()]
-  public class MissingTransactionContextException : System.ApplicationException {
+  public class MissingTransactionContextException : ApplicationException {
     public MissingTransactionContextException() : base() {}
     public MissingTransactionContextException(string message) : base(message) {}
-    public MissingTransactionContextException(string message, System.Exception innerException) : base(message, innerException) {}
+    public MissingTransactionContextException(string message, Exception innerException) : base(message, innerException) {}
     /// <summary>
     /// Needed so that the exception can cross remoting boundaries.
     /// </summary>

@@ -12,7 +12,7 @@ namespace AlraVia.SqlTx {
     /// Without an argument the level is Serializable, the strictest level.
     /// </summary>
     public RequireTransactionAttribute() {
-      m_isolationLevel = System.Data.IsolationLevel.Serializable;
+      m_isolationLevel = IsolationLevel.Serializable;
     }
     public RequireTransactionAttribute(IsolationLevel il) {
       m_isolationLevel = il;

@@ -16,14 +16,14 @@ namespace AlraVia.SqlTx {
     internal TxCtx(string connstring) {
       m_conn = new SqlConnection(connstring);
       m_useTx = false;
-      m_isoLevel = System.Data.IsolationLevel.Serializable;
+      m_isoLevel = IsolationLevel.Serializable;
     }
 
     public SqlConnection Connection {
       get {
         // The transaction begins lazily on the first open, using the isolation level in effect at
         // that moment.
-        if (m_conn.State != System.Data.ConnectionState.Open) {
+        if (m_conn.State != ConnectionState.Open) {
           m_conn.Open();
           if (m_useTx) {
             m_tx = m_conn.BeginTransaction(m_isoLevel);
